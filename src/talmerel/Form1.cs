@@ -16,7 +16,7 @@ namespace talmerel
     {
         private static readonly HttpClient httpClient = new HttpClient
         {
-            BaseAddress = new Uri("https://talmerel.example/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("TALMEREL_API_URL") ?? "https://talmerel.example/"),
             Timeout = TimeSpan.FromSeconds(15)
         };
 
