@@ -1,14 +1,20 @@
+using System;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace talmerel.Tests
 {
-    public class ServerTests
+    public class ServerTests : IDisposable
     {
         public ServerTests()
         {
             Ui.StartServer();
+        }
+
+        public void Dispose()
+        {
+            Ui.StopServer();
         }
 
         [Fact]

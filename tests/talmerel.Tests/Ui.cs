@@ -33,7 +33,6 @@ namespace talmerel.Tests
             Environment.SetEnvironmentVariable("TALMEREL_API_URL", "http://127.0.0.1:" + port + "/");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
             PendingDirectory = Path.Combine(dataHome, "TalmeRel", "PendingFlights");
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => StopServer();
         }
 
         // A fresh stand-in server with the data of its data.json, and no stored reports.
