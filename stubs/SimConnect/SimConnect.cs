@@ -151,10 +151,13 @@ namespace Microsoft.FlightSimulator.SimConnect
                 }
             }
 
-            IntPtr buffer = Marshal.AllocHGlobal(bytes.Count);
+            // A datum left out of the definition leaves its place in the struct zero.
+            var block = new byte[Math.Max(bytes.Count, Marshal.SizeOf(structType))];
+            bytes.CopyTo(block);
+            IntPtr buffer = Marshal.AllocHGlobal(block.Length);
             try
             {
-                Marshal.Copy(bytes.ToArray(), 0, buffer, bytes.Count);
+                Marshal.Copy(block, 0, buffer, block.Length);
                 return Marshal.PtrToStructure(buffer, structType);
             }
             finally

@@ -7,12 +7,10 @@ namespace talmerel.Tests
         [Fact]
         public void LoginWindowOpensAndAsksForBothFields()
         {
-            using (var form = Ui.Start())
-            {
-                Assert.NotNull(Ui.Find(form, "FLIGHT SIMULATOR CONNECTOR"));
-                Ui.Click(form, "Bei TalmeRel anmelden");
-                Assert.True(Ui.Until(() => Ui.Find(form, "Bitte E-Mail und Passwort eingeben.") != null));
-            }
+            var form = Ui.Start();
+            Assert.NotNull(Ui.Find(form, "FLIGHT SIMULATOR CONNECTOR"));
+            Ui.Click(form, "Bei TalmeRel anmelden");
+            Assert.True(Ui.Until(() => Ui.Find(form, "Bitte E-Mail und Passwort eingeben.") != null));
         }
     }
 }

@@ -67,8 +67,11 @@ namespace talmerel.Tests
             server = null;
         }
 
+        // Closes the previous test's window as a pilot does (which disconnects its simulator), then opens Form1.
         public static Form1 Start()
         {
+            foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
+                open.Close();
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             MessageBoxes.Clear();
             var form = new Form1();
