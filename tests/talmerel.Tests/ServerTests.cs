@@ -25,7 +25,7 @@ namespace talmerel.Tests
             Assert.True(Ui.Until(() => Ui.Find(form, "E-Mail oder Passwort ist falsch.") != null));
 
             Ui.EnterLogin(form, "pilot@talmerel.example", "flug2020");
-            Assert.True(Ui.Until(() => Ui.Flights(form).Items.Count == 4));
+            Assert.True(Ui.Until(() => Ui.Flights(form)?.Items.Count == 4));
             Assert.NotNull(Ui.Find(form, "Willkommen, Testpilot!"));
             Assert.Equal("#101  EDFE → EDDF  [ACCEPTED]", Ui.Flights(form).Items[0]);
         }

@@ -104,13 +104,13 @@ namespace talmerel.Tests
         {
             var form = Start();
             EnterLogin(form, "pilot@talmerel.example", "flug2020");
-            Assert.True(Until(() => Flights(form).Items.Count > 0));
+            Assert.True(Until(() => Flights(form)?.Items.Count > 0));
             return form;
         }
 
         public static ListBox Flights(Form1 form)
         {
-            return form.Controls.OfType<ListBox>().FirstOrDefault() ?? new ListBox();
+            return form.Controls.OfType<ListBox>().FirstOrDefault();
         }
 
         public static Control Find(Control root, Func<Control, bool> match)
