@@ -92,7 +92,7 @@ namespace talmerel.Tests
             Assert.True(Shows(form, "Flugprüfung aktiv/abgeschlossen – für neue Aufträge bitte neu verbinden."));
 
             Assert.True(Shows(form, "Bericht online eingereicht – wartet auf Admin-Prüfung.", 40));
-            JObject report = JObject.Parse(Ui.ServerOutput.Single(l => l != null && l.StartsWith("Flugbericht eingereicht: "))
+            JObject report = JObject.Parse(Ui.ServerOutput().Single(l => l.StartsWith("Flugbericht eingereicht: "))
                 .Substring("Flugbericht eingereicht: ".Length));
             Assert.Equal(101, (int)report["assignment_id"]);
             Assert.Equal(Latitude(0.3), (double)report["takeoff_latitude"], 5);
@@ -133,7 +133,7 @@ namespace talmerel.Tests
             Ui.Click(form, "Mit MSFS 2020 verbinden");
             Assert.True(Shows(form, verdict, 40));
             Assert.False(Directory.Exists(Ui.PendingDirectory) && Directory.GetFiles(Ui.PendingDirectory).Any());
-            Assert.DoesNotContain(Ui.ServerOutput, l => l != null && l.StartsWith("Flugbericht eingereicht"));
+            Assert.DoesNotContain(Ui.ServerOutput(), l => l.StartsWith("Flugbericht eingereicht"));
         }
     }
 }

@@ -18,7 +18,7 @@ namespace talmerel.Tests
     static class Ui
     {
         public static readonly List<string> MessageBoxes = new List<string>();
-        public static readonly List<string> ServerOutput = new List<string>();
+        static readonly List<string> serverOutput = new List<string>();
         public static readonly string PendingDirectory;
         static readonly string dataHome = Path.Combine(Path.GetTempPath(), "talmerel-tests");
         static readonly int port;
@@ -41,7 +41,7 @@ namespace talmerel.Tests
             StopServer();
             if (Directory.Exists(dataHome))
                 Directory.Delete(dataHome, true);
-            ServerOutput.Clear();
+            serverOutput.Clear();
             string dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                 "../../../../../stubs/TalmeRelServer/bin/Debug/net10.0/TalmeRelServer.dll");
             server = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --urls http://127.0.0.1:" + port)
@@ -49,13 +49,20 @@ namespace talmerel.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            server.OutputDataReceived += (sender, e) => { lock (ServerOutput) ServerOutput.Add(e.Data); };
+            server.OutputDataReceived += (sender, e) => { lock (serverOutput) serverOutput.Add(e.Data ?? ""); };
             server.BeginOutputReadLine();
             Assert.True(Until(() =>
             {
                 try { using (new TcpClient("127.0.0.1", port)) return true; }
                 catch (SocketException) { return false; }
             }, 30));
+        }
+
+        // What the server has printed so far (it prints each report that it takes).
+        public static string[] ServerOutput()
+        {
+            lock (serverOutput)
+                return serverOutput.ToArray();
         }
 
         public static void StopServer()
