@@ -959,7 +959,7 @@ namespace talmerel
             };
             this.Controls.Add(btnConnectMsfs);
 
-            Button btnFaker = new Button()
+            Button btnBackToLogin = new Button()
             {
                 Text = "Zurück zum Login",
                 Size = new Size(200, 45),
@@ -968,7 +968,7 @@ namespace talmerel
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat
             };
-            btnFaker.Click += (sender, e) =>
+            btnBackToLogin.Click += (sender, e) =>
             {
                 msfs.Disconnect();
                 ResetFlightTracking(true);
@@ -980,7 +980,7 @@ namespace talmerel
                 btnConnectMsfs = null;
                 BuildLogin();
             };
-            this.Controls.Add(btnFaker);
+            this.Controls.Add(btnBackToLogin);
 
             Label lblFlights = new Label()
             {
