@@ -255,11 +255,9 @@ namespace talmerel
         // ============================================================================
         // WINDOWS MESSAGE LOOP FÜR SIMCONNECT
         // ============================================================================
-        const int WM_USER_SIMCONNECT = 0x0402;
-
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == WM_USER_SIMCONNECT)
+            if (m.Msg == MsfsConnection.SimConnectMessage)
             {
                 msfs.ProcessMessage();
             }
