@@ -431,7 +431,7 @@ namespace talmerel
         }
 
         // ---------------------------------------------------------------
-        // GPS-Plausibilitätsprüfung (v0.8)
+        // GPS-Plausibilitätsprüfung
         // ---------------------------------------------------------------
         private bool IsPlausibleMovement(double latitude, double longitude)
         {
@@ -766,7 +766,7 @@ namespace talmerel
                         if (listFlights == null || listFlights.IsDisposed)
                             return;
 
-                        // v0.8: nach Datenabfrage KEINEN neuen Auftrag tracken.
+                        // Nach Datenabfrage KEINEN neuen Auftrag tracken.
                         // Während eines Fluges wird nicht automatisch auf einen
                         // anderen Auftrag gewechselt.
                         if (flightInProgress || flightLanded)
@@ -819,7 +819,7 @@ namespace talmerel
 
             JToken flight = activeFlights[listFlights.SelectedIndex];
 
-            // v0.8: Während eines Fluges nicht auf einen anderen Auftrag wechseln.
+            // Während eines Fluges nicht auf einen anderen Auftrag wechseln.
             if (!flightInProgress && !flightLanded)
             {
                 if (trackedAssignment == null
@@ -1044,7 +1044,7 @@ namespace talmerel
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat
             };
-            // v1.0: Manuelles Senden ist nur noch Reserve/Test.
+            // Manuelles Senden ist nur noch Reserve/Test.
             // Der normale Versand erfolgt automatisch nach der Landung.
             btnSubmitFlight.Click += async (sender, e) => await SubmitFlightAsync();
             this.Controls.Add(btnSubmitFlight);
