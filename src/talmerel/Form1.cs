@@ -585,15 +585,15 @@ namespace talmerel
                 || !routeEvaluation.StartsWith("Landung im"))
                 return;
 
-            long aid = ((long?)trackedAssignment["assignment_id"]) ?? 0L;
-            if (aid <= 0 || string.IsNullOrWhiteSpace(flightUuid))
+            long assignmentId = ((long?)trackedAssignment["assignment_id"]) ?? 0L;
+            if (assignmentId <= 0 || string.IsNullOrWhiteSpace(flightUuid))
                 return;
 
             try
             {
                 var payload = new
                 {
-                    assignment_id = aid,
+                    assignment_id = assignmentId,
                     client_flight_uuid = flightUuid,
                     departure_utc = departureUtc.Value.ToString("yyyy-MM-ddTHH:mm:ssZ",
                                        CultureInfo.InvariantCulture),
@@ -671,11 +671,11 @@ namespace talmerel
                         }
                         else
                         {
-                            string e = (string)data["error"] ?? "Server hat Bericht abgelehnt.";
-                            routeEvaluation = "Bericht lokal gesichert – Server: " + e;
+                            string error = (string)data["error"] ?? "Server hat Bericht abgelehnt.";
+                            routeEvaluation = "Bericht lokal gesichert – Server: " + error;
                             UpdateFlightTrackingLabel();
                             if (!automatic)
-                                MessageBox.Show(e + "\nLokale Kopie bleibt erhalten.");
+                                MessageBox.Show(error + "\nLokale Kopie bleibt erhalten.");
                         }
                     }
                 }
